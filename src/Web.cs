@@ -78,7 +78,7 @@ internal static class Web
         await Task.WhenAll(tasks);
     }
 
-    internal static async Task<List<Hit>> Search(string q, string kind, int page,
+    internal static async Task<List<Hit>> Search(string q, string kind = "all", int page = 0,
         ISet<string>? off = null, string size = "")
     {
         var lists = new List<List<Hit>>();
