@@ -12,7 +12,7 @@ internal static class Web
 
     static HttpClient MakeClient()
     {
-        var c = new HttpClient { Timeout = TimeSpan.FromSeconds(25) };
+        var c = new HttpClient(new WebBase(new HttpClientHandler())) { Timeout = TimeSpan.FromSeconds(25) };
         c.DefaultRequestHeaders.UserAgent.ParseAdd(
             "ZaldaLin/1.0 (Windows; +https://valnovik.example; support@valnovik.example)");
         return c;
