@@ -81,17 +81,17 @@ internal sealed class Library
         foreach (var c in candidates)
         {
             if (string.IsNullOrWhiteSpace(c) || !Directory.Exists(c)) continue;
-            // The trailing backslash is trimmed so the k + "\\" tests below compare like with
-            // like. For example, "C:\Users\a\Pictures\" becomes "C:\Users\a\Pictures".
-            string full = Path.GetFullPath(c).TrimEnd('\\');
+            // The trailing separator is trimmed so the k + separator tests below compare like
+            // with like. For example, "C:\Users\a\Pictures\" becomes "C:\Users\a\Pictures".
+            string full = Path.GetFullPath(c).TrimEnd(Path.DirectorySeparatorChar);
             // Skip a repeat of a kept folder, or one inside it. With "C:\Users\a\Pictures" kept,
             // "C:\Users\a\Pictures\Saved" is dropped. The separator stops "Pictures2" from
             // counting as inside "Pictures".
             if (keep.Any(k => string.Equals(k, full, StringComparison.OrdinalIgnoreCase) ||
-                              full.StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase))) continue;
+                              full.StartsWith(k + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) continue;
             // A parent that arrives later replaces the children already kept, so the result does
             // not depend on the order of the candidates.
-            keep.RemoveAll(k => k.StartsWith(full + "\\", StringComparison.OrdinalIgnoreCase));
+            keep.RemoveAll(k => k.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             keep.Add(full);
         }
         return keep;
@@ -494,7 +494,7 @@ internal sealed class Library
             // Any other kind, including "all" and null, means no filter.
             if (kind == "picture" || kind == "video") q = q.Where(i => i.Kind == kind);
             if (!string.IsNullOrEmpty(folder))
-                q = q.Where(i => i.Path.StartsWith(folder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+                q = q.Where(i => i.Path.StartsWith(folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             return q.OrderByDescending(i => i.MTime).ToList();
         }
     }
