@@ -41,9 +41,8 @@ internal static class TestEnv
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         var server = Process.Start(new ProcessStartInfo("dotnet",
-            $"\"{Path.Combine(Repo, "stubs/web/bin/Debug/net10.0/WebStub.dll")}\" --port {port} --downloads \"{downloads}\"")
+            $"\"{Path.Combine(Repo, "stubs/web/bin/Debug/net10.0/WebStub.dll")}\" --port {port} --downloads \"{downloads}\" --parent {Process.GetCurrentProcess().Id}")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { server.Kill(); } catch (Exception) { } };
         while (server.StandardOutput.ReadLine() is { } line && !line.StartsWith("listening")) { }
         Environment.SetEnvironmentVariable("KBM_WEB_BASE", $"http://127.0.0.1:{port}/web/");
         Environment.SetEnvironmentVariable("KBM_ENGINE_BASE", $"http://127.0.0.1:{port}/engine/");
