@@ -130,7 +130,9 @@ internal static class SelfTest
             Fail("too little space: " + red.ToJsonString());
         Environment.SetEnvironmentVariable("KBM_TEST_FREE", null);
 
-        // Offline: the download retries after 2 s instead of failing.
+        // Offline: the download retries after 2 s instead of failing. The origin the run was given
+        // is put back afterwards.
+        var engineBase = Environment.GetEnvironmentVariable("KBM_ENGINE_BASE");
         Environment.SetEnvironmentVariable("KBM_ENGINE_BASE", "https://127.0.0.1:9/");
         // Port 9 on the loopback address is expected to refuse the connection, so the download
         // drops at once and the state should become "retrying" with a 2 s wait on this first
@@ -149,7 +151,7 @@ internal static class SelfTest
             Pass("paused while offline: back to Download");
         else
             Fail("paused while offline: " + eng.State);
-        Environment.SetEnvironmentVariable("KBM_ENGINE_BASE", null);
+        Environment.SetEnvironmentVariable("KBM_ENGINE_BASE", engineBase);
 
         // Leaves a zero-filled .part file exactly as long as the third piece. When the download
         // later resumes, that piece is already complete in size but has the wrong content, so the
