@@ -200,7 +200,7 @@ internal static class Web
     /// Tags are removed before decoding, so escaped text like "&amp;lt;" survives as a literal
     /// "&lt;".
     /// </summary>
-    static string Plain(string? html) => string.IsNullOrEmpty(html) ? "" :
+    internal static string Plain(string? html) => string.IsNullOrEmpty(html) ? "" :
         System.Net.WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", "")).Trim();
 
     // Saves to Pictures\ZaldaLin: a video its playable file, anything else the full file.

@@ -17,14 +17,6 @@ public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
     internal CoreWebView2WebMessageReceivedEventArgs(string json) { WebMessageAsJson = json; }
     public string WebMessageAsJson { get; }
-
-    // As WebView2: a message that was not a string throws.
-    public string TryGetWebMessageAsString()
-    {
-        using var doc = JsonDocument.Parse(WebMessageAsJson);
-        return doc.RootElement.ValueKind == JsonValueKind.String ? doc.RootElement.GetString()!
-            : throw new ArgumentException("The message posted is not a string");
-    }
 }
 
 public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -214,8 +206,6 @@ public class CoreWebView2
 
     public void PostWebMessageAsJson(string webMessageAsJson) =>
         _dt.Post("Runtime.evaluate", new { expression = $"window.chrome?.webview?.__in({webMessageAsJson})" });
-
-    public void PostWebMessageAsString(string webMessageAsString) => PostWebMessageAsJson(JsonSerializer.Serialize(webMessageAsString));
 
     public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
     {

@@ -21,9 +21,6 @@ public class WebView2 : Control
     /// <summary>Null until EnsureCoreWebView2Async completes.</summary>
     public CoreWebView2 CoreWebView2 => _core!;
 
-    public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
-    public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
-
     public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null) => _init ??= InitAsync();
 
     async Task InitAsync()
@@ -44,8 +41,6 @@ public class WebView2 : Control
         var size = ClientSize;
         var core = await CoreWebView2.CreateAsync(size.Width, size.Height, Ui).ConfigureAwait(false);
         if (IsDisposed) { core.Close(); throw new ObjectDisposedException(nameof(WebView2)); }
-        core.WebMessageReceived += (s, e) => WebMessageReceived?.Invoke(this, e);
-        core.NavigationCompleted += (s, e) => NavigationCompleted?.Invoke(this, e);
         core.Frame += bmp =>
         {
             _frame?.Dispose();
