@@ -39,7 +39,7 @@ public class ScreenTests
     [Fact]
     public async Task AWebSearchStreamsInFromTheSitesAndExplicitWordsAreRefused()
     {
-        await WithWindow(null, async form =>
+        await WithWindow(new(), async form =>
         {
             await form.Eval("KB.go('web'); KB.search('pickles no jar')");
             var state = JsonNode.Parse(Text(await Until(form, "JSON.stringify(KB.state())", s => s.Contains("\\\"busy\\\":false") && !s.Contains("\\\"n\\\":0"), 60)))!;
@@ -61,7 +61,7 @@ public class ScreenTests
         var engine = PhotoEngine.Shared;
         await engine.Init();
         await engine.Remove();
-        await WithWindow(null, async form =>
+        await WithWindow(new(), async form =>
         {
             await form.Eval("KB.engineOpen()");
             Assert.Contains("Download", Text(await form.Eval("document.querySelector('#engCard .primary').textContent")));
@@ -87,6 +87,98 @@ public class ScreenTests
         });
     }
 
+    [Fact]
+    public async Task DoubleClickingAPictureOpensItInTheViewerFromItsRootsHost()
+    {
+        var dir = Path.Combine(TestEnv.Root, "screen-viewer");
+        Directory.CreateDirectory(dir);
+        Picture(Path.Combine(dir, "viewed one.jpg"));
+
+        await WithWindow(new() { dir }, async form =>
+        {
+            await form.Eval("KB.go('pc')");
+            const string tile = "document.querySelector('#grid .tile[data-name=\"viewed one.jpg\"]')";
+            await Until(form, tile + " != null", s => s == "true");
+            await form.Eval(tile + ".dispatchEvent(new MouseEvent('dblclick', {bubbles: true}))");
+            var shown = await Until(form, "(i => i ? i.src + '|' + i.naturalWidth : '')(document.querySelector('#vStage img'))", s => s.EndsWith("|160\""));
+            Assert.Equal("https://root0.zaldalin/viewed%20one.jpg|160", Text(shown));
+            Assert.Equal("false", await form.Eval("document.getElementById('viewer').hidden"));
+
+            await form.Eval("document.getElementById('vClose').click()");
+            Assert.Equal("true", await form.Eval("document.getElementById('viewer').hidden"));
+        });
+    }
+
+    [Fact]
+    public async Task AnAddedFolderIsKeptAndThisPcListsItsPictures()
+    {
+        var dir = Path.Combine(TestEnv.Root, "screen-added");
+        Directory.CreateDirectory(dir);
+        Picture(Path.Combine(dir, "added-one.jpg"));
+
+        // No test folders: the window scans the program's own, as a user's would.
+        await WithWindow(null, async form =>
+        {
+            await form.Eval($"window.chrome.webview.postMessage({{op: 'addFolder', rid: 1, path: {JsonValue.Create(dir).ToJsonString()}}})");
+            Assert.Contains(dir, await Kept(() => Store.ExtraFolders().Contains(dir), Store.ExtraFolders));
+
+            await form.Eval("KB.go('pc')");
+            Assert.Contains("added-one.jpg", await Until(form, "JSON.stringify([...document.querySelectorAll('#grid .tile')].map(t => t.dataset.name))", s => s.Contains("added-one.jpg")));
+        });
+    }
+
+    [Fact]
+    public async Task LanguageSchemeAndTileSizeReachThePageAndAreKept()
+    {
+        string? Setting(string key) => Store.Settings()[key]?.ToString();
+        try
+        {
+            await WithWindow(new(), async form =>
+            {
+                await form.Eval("KB.setLang('ar')");
+                Assert.Equal("rtl", Text(await form.Eval("document.documentElement.dir")));
+                Assert.Equal("الويب", Text(await form.Eval("document.querySelector('#tabs button[data-view=web]').textContent")));
+                Assert.Equal("ar", await Kept(() => Setting("lang") == "ar", () => Setting("lang")));
+
+                form.SetScheme("dark");
+                Assert.Equal("true", await Until(form, "matchMedia('(prefers-color-scheme: dark)').matches", s => s == "true"));
+                Assert.Equal("dark", Setting("scheme"));
+
+                var before = int.Parse(await form.Eval("KB.tile()"));
+                await form.Eval("document.getElementById('grid').dispatchEvent(new WheelEvent('wheel', {ctrlKey: true, deltaY: -300, bubbles: true, cancelable: true}))");
+                var after = int.Parse(await form.Eval("KB.tile()"));
+                Assert.True(after > before, $"{before} -> {after}");
+                Assert.Equal(after.ToString(), await Kept(() => Setting("tile") == after.ToString(), () => Setting("tile")));
+            });
+        }
+        finally
+        {
+            Store.Set("lang", "en");
+            Store.Set("scheme", "auto");
+        }
+    }
+
+    [Fact]
+    public async Task TheFontsViewListsThisPcsAndGooglesFontsAndATypedNameNarrowsThem()
+    {
+        await WithWindow(new(), async form =>
+        {
+            await form.Eval("KB.go('fonts')");
+            var counts = Text(await Until(form, "[...document.querySelectorAll('.fsrc button')].map(b => b.textContent).join('|')", s => !Text(s).Contains("…"), 60));
+            Assert.Matches(@"^On this PC \([1-9]\d*\)\|Google Fonts \([1-9]\d*\)$", counts);
+
+            const string names = "JSON.stringify([...document.querySelectorAll('#fontList .fname')].map(e => e.textContent))";
+            await form.Eval("document.getElementById('q').value = 'dejavu'; document.getElementById('qForm').requestSubmit()");
+            foreach (var source in new[] { "pc", "google" })
+            {
+                await form.Eval($"document.querySelector('.fsrc button[data-src={source}]').click()");
+                var list = JsonNode.Parse(Text(await form.Eval(names)))!.AsArray().Select(n => n!.ToString()).ToList();
+                Assert.Contains("DejaVu Sans", list);
+                Assert.All(list, n => Assert.Contains("dejavu", n.ToLowerInvariant()));
+            }
+        });
+    }
+
     /// <summary>
     /// One STA thread with its message loop for every window of the run: Mono's Windows Forms keeps
     /// to the thread that started it.
@@ -108,14 +200,14 @@ public class ScreenTests
         return marshal!;
     });
 
-    /// <summary>Runs the steps in a real window on the UI thread, then closes it.</summary>
+    /// <summary>Runs the steps in a real window on the UI thread, then closes it. Without roots it scans the program's own folders.</summary>
     static async Task WithWindow(List<string>? roots, Func<MainForm, Task> steps)
     {
         Exception? failure = null;
         var closed = new TaskCompletionSource<bool>();
         UiThread.Value.BeginInvoke(new Action(() =>
         {
-            var form = new MainForm { TestRoots = roots ?? new() { Directory.CreateDirectory(Path.Combine(TestEnv.Root, "no-pictures")).FullName } };
+            var form = new MainForm { TestRoots = roots };
             form.Shown += async (_, _) =>
             {
                 try
@@ -142,6 +234,13 @@ public class ScreenTests
         string got;
         while (!ok(got = await form.Eval(js)) && sw.Elapsed.TotalSeconds < seconds) await Task.Delay(200);
         return got;
+    }
+
+    /// <summary>Waits until the back end has done what the page asked, or gives what it has after five seconds.</summary>
+    static async Task<T> Kept<T>(Func<bool> done, Func<T> got)
+    {
+        for (int i = 0; i < 50 && !done(); i++) await Task.Delay(100);
+        return got();
     }
 
     static string Text(string json) => JsonNode.Parse(json) is JsonValue v && v.TryGetValue<string>(out var s) ? s : json;

@@ -18,10 +18,12 @@ internal static class TestEnv
     internal static void Init()
     {
         Directory.CreateDirectory(Root);
-        // Mono takes the user's folders from these, so Program.DataDir, the user fonts folder and
-        // Pictures all land under Root.
+        // Mono takes the user's folders from these, so Program.DataDir, the user fonts folder,
+        // Pictures, Videos and Desktop all land under Root. It reads HOME only once, at its start.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        foreach (var (key, name) in new[] { ("XDG_PICTURES_DIR", "Pictures"), ("XDG_VIDEOS_DIR", "Videos"), ("XDG_DESKTOP_DIR", "Desktop") })
+            Environment.SetEnvironmentVariable(key, Path.Combine(Root, name));
         Environment.SetEnvironmentVariable("HOME", Root);
         Repo = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(Repo, "ZaldaLin.csproj"))) Repo = Path.GetDirectoryName(Repo.TrimEnd('/'))!;
