@@ -201,6 +201,9 @@ internal sealed class Library
                         path.Contains("\\AppData\\", StringComparison.OrdinalIgnoreCase)) continue;
 
                     var fi = new FileInfo(path);
+                    // A file gone since the listing is passed over, not the rest of its root; Exists
+                    // reads the file once and Length and the write time come from that read.
+                    if (!fi.Exists) continue;
                     // The size floor applies to pictures only. A video is kept whatever its size.
                     if (pic && fi.Length < 8 * 1024) continue;
 

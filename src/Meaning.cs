@@ -69,8 +69,10 @@ internal sealed class Meaning
         int pos = 0;
         foreach (Match q in Regex.Matches(raw, "\"([^\"]+)\""))
         {
-            // The space keeps the marker apart from text written right against the opening quote.
-            segments.Append(raw, pos, q.Index - pos).Append(' ');
+            // The space keeps the marker apart from text written right against the opening quote;
+            // a minus that starts a word stays on it, so -"red car" is excluded.
+            bool minus = q.Index > 0 && raw[q.Index - 1] == '-' && (q.Index == 1 || char.IsWhiteSpace(raw[q.Index - 2]));
+            segments.Append(raw, pos, q.Index - pos).Append(minus ? "" : " ");
             var phrase = q.Groups[1].Value.Trim();
             // Empty quotes ("") leave only a space and add nothing to Exact.
             if (phrase.Length > 0)
@@ -151,8 +153,8 @@ internal sealed class Meaning
         // Markers are turned back into their quoted phrases.
         m.Find = string.Join(" ", kept.Select(Unmark)).Trim();
 
-        // Only exclusions were found: search the text as typed.
-        if (m.Find.Length == 0 && m.Not.Count > 0) m.Find = raw;
+        // Only exclusions were found: search the text as typed, its quotes left to Ask.
+        if (m.Find.Length == 0 && m.Not.Count > 0) m.Find = Regex.Replace(raw, "\"([^\"]+)\"", "$1");
         // Exclusions are unmarked only after Find is built, so a quoted phrase named after "no" is
         // dropped as one phrase.
         for (int ni = 0; ni < m.Not.Count; ni++) m.Not[ni] = Unmark(m.Not[ni]);
@@ -229,7 +231,7 @@ internal sealed class Meaning
     // English plural endings cut.
     internal static string Stem(string w)
     {
-        var t = Regex.Replace(w, @"[ً-ٰٟـ]", "");                     // marks and tatweel
+        var t = Regex.Replace(w, @"[ً-ٰٟـ]", "");                     // marks and tatweel
         t = Regex.Replace(t, "[أإآٱ]", "ا").Replace('ة', 'ه').Replace('ى', 'ي'); // letter forms
         // Stripping "es" needs more than four letters: "boxes" becomes "box" and "wishes" becomes
         // "wish", while "axes" is left alone.

@@ -55,7 +55,10 @@ internal static class ShellThumb
             // down, so callers may get more than side pixels.
             int hr = item.GetImage(new SIZE(side, side), SIIGBF_BIGGERSIZEOK | SIIGBF_THUMBNAILONLY, out IntPtr hbm);
             if (hr != 0 || hbm == IntPtr.Zero)
+            {
+                Marshal.ReleaseComObject(item);
                 return Fallback(path, side);
+            }
 
             // FromHbitmap copies the pixels, so the HBITMAP can be released with DeleteObject
             // straight after.

@@ -18,8 +18,10 @@ internal static class Sight
 
 	internal static void Start(int gen, IReadOnlyList<string> not)
 	{
-		// Bumping the generation first lets workers from an older search stop at their next check.
+		// Bumping the generation first lets workers from an older search stop at their next check;
+		// they no longer count, so this search starts its own three.
 		Interlocked.Exchange(ref _gen, gen);
+		Interlocked.Exchange(ref _workers, 0);
 		Todo.Clear();
 		_looked = 0;
 		_things = new();
@@ -73,7 +75,8 @@ internal static class Sight
 		}
 		finally
 		{
-			Interlocked.Decrement(ref _workers);
+			if (gen == _gen)
+				Interlocked.Decrement(ref _workers);
 		}
 	}
 

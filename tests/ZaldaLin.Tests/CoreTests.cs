@@ -19,6 +19,7 @@ public class CoreTests
             ("\"red car\" except trucks", "red car", "\"red car\" -trucks"),
             ("مخلل بدون برطمان", "مخلل", "مخلل -برطمان"),
             ("cats or dogs -cartoon", "cats or dogs", "cats OR dogs -cartoon"),
+            ("shiba -\"red car\"", "shiba", "shiba -\"red car\""),
         })
         {
             var m = Meaning.Of(from);
