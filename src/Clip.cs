@@ -30,7 +30,8 @@ internal sealed class Clip : IDisposable
     /// </summary>
     internal const int Sot = 49406, Eot = 49407;
     /// <summary>
-    /// TextMargin is not read by any code here.
+    /// A text search keeps every picture that scores TextMargin or more; below it, only those near
+    /// the best match.
     /// </summary>
     internal const float TextMargin = 0.04f;
     /// <summary>

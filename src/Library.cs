@@ -482,8 +482,8 @@ internal sealed class Library
         {
             string id = br.ReadString();
             // 512 floats per id, matching the layout SaveVectors writes.
-            var v = new float[512];
-            for (int i = 0; i < 512; i++) v[i] = br.ReadSingle();
+            var v = new float[Clip.Dim];
+            for (int i = 0; i < Clip.Dim; i++) v[i] = br.ReadSingle();
             _vectors[id] = v;
         }
     }
@@ -540,9 +540,9 @@ internal sealed class Library
                     // keep coming only while best is under 0.04, the score is within 0.02 of best,
                     // and fewer than 24 are held. If best is 0.03, results run down to 0.01, at
                     // most 24. If best is 0.06, the list stops at the first score under 0.04.
-                    if (s.Item2 < 0.04f)
+                    if (s.Item2 < Clip.TextMargin)
                     {
-                        if (best >= 0.04f || s.Item2 < best - 0.02f) break;
+                        if (best >= Clip.TextMargin || s.Item2 < best - 0.02f) break;
                         if (results.Count >= max) break;
                     }
                     if (results.Count >= 400) break;

@@ -61,12 +61,12 @@ internal sealed class PhotoEngine
         {
             // A missing file, unreadable JSON or a version other than 1 all lead to an empty
             // record. In that case every piece of the right size is hashed again.
-            if (File.Exists(RecordFile) && JsonNode.Parse(File.ReadAllText(RecordFile)) is JsonObject job
-                && job["version"]?.GetValue<int>() == 1)
-                return job;
+            if (File.Exists(RecordFile) && JsonNode.Parse(File.ReadAllText(RecordFile)) is JsonObject rec
+                && rec["version"]?.GetValue<int>() == Version)
+                return rec;
         }
         catch (Exception e) { Log.Write("engine.json: " + e.Message); }
-        return new JsonObject { ["version"] = 1, ["files"] = new JsonObject() };
+        return new JsonObject { ["version"] = Version, ["files"] = new JsonObject() };
     }
 
     // Written to a temporary file beside it, then moved over it.
