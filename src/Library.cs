@@ -604,7 +604,7 @@ internal sealed class Library
     /// <summary>
     /// The number of items that have a vector, not the number of thumbnails.
     /// </summary>
-    internal int Read_ => _vectors.Count;
+    internal int VectorCount => _vectors.Count;
 
     /// <summary>Remove a bad match and its vector.</summary>
     internal void Forget(string id)

@@ -892,7 +892,7 @@ internal static class SelfTest
                 await Smooth(form, hb, "during the background pass");
             }
             else Fail("no background pass after the install");
-            var vecs = Library.Shared.Read_;
+            var vecs = Library.Shared.VectorCount;
             // 404 is the 4 colour pictures plus the 400 greys.
             if (vecs >= 404) Pass($"pictures ready for word search: {vecs}");
             else Fail($"pictures with vectors: {vecs}");
