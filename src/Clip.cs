@@ -450,9 +450,9 @@ internal sealed class Clip : IDisposable
                 _byteChar[bytes[i]] = char.ConvertFromUtf32(charCodes[i]);
                 vocab.Add(_byteChar[bytes[i]]);
             }
-            var i256 = vocab.Count;
+            var byteSymbols = vocab.Count;
             // A second copy with "</w>" marks each symbol as the end of a word.
-            for (var i = 0; i < i256; i++) vocab.Add(vocab[i] + "</w>");
+            for (var i = 0; i < byteSymbols; i++) vocab.Add(vocab[i] + "</w>");
             // Each merge line is two space-separated symbol strings; the
             // first 48,894 of them count.
             using (var r = new StreamReader(new GZipStream(gz, CompressionMode.Decompress), Encoding.UTF8))
@@ -490,13 +490,13 @@ internal sealed class Clip : IDisposable
                 foreach (var piece in Bpe(sb.ToString()).Split(' '))
                     if (_encoder.TryGetValue(piece, out var id)) ids.Add(id);
             }
-            var out_ = new int[Context];
-            out_[0] = Sot;
+            var row = new int[Context];
+            row[0] = Sot;
             // Longer text is cut to 75 tokens; the remaining slots stay 0 after Eot.
             var count = Math.Min(ids.Count, Context - 2);
-            for (var i = 0; i < count; i++) out_[1 + i] = ids[i];
-            out_[1 + count] = Eot;
-            return out_;
+            for (var i = 0; i < count; i++) row[1 + i] = ids[i];
+            row[1 + count] = Eot;
+            return row;
         }
 
         private string Bpe(string token)

@@ -392,12 +392,12 @@ internal sealed class PhotoEngine
 
     private async Task Fetch(HttpClient http, Piece p, long have, CancellationToken ct)
     {
-        using var cst = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // No answer within 45 seconds, for the headers or for any read, ends the attempt.
-        cst.CancelAfter(TimeSpan.FromSeconds(45));
+        deadline.CancelAfter(TimeSpan.FromSeconds(45));
         using var req = new HttpRequestMessage(HttpMethod.Get, Url(p));
         if (have > 0) req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(have, null);
-        using HttpResponseMessage rsp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cst.Token);
+        using HttpResponseMessage rsp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         // The server refused the resume point. Deleting the partial file makes the next pass ask
         // for the whole file without a range.
         if (have > 0 && rsp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
@@ -417,17 +417,17 @@ internal sealed class PhotoEngine
         // piece's running count gives the overall figure without rereading file sizes on each
         // buffer.
         lock (_ok) foreach (Piece o in Pieces) if (o != p) baseHave += _ok.Contains(o.Name) ? o.Bytes : Math.Min(o.Bytes, SizeOf(Part(o)));
-        using Stream stream = await rsp.Content.ReadAsStreamAsync(cst.Token);
+        using Stream stream = await rsp.Content.ReadAsStreamAsync(deadline.Token);
         await using var fs = new FileStream(Part(p), ranged ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16);
         var buf = new byte[1 << 16];
         while (true)
         {
             // The 45-second deadline is reset before each read, so it limits silence between
             // chunks and not the length of the whole download.
-            cst.CancelAfter(TimeSpan.FromSeconds(45));
-            int n = await stream.ReadAsync(buf, cst.Token);
+            deadline.CancelAfter(TimeSpan.FromSeconds(45));
+            int n = await stream.ReadAsync(buf, deadline.Token);
             if (n == 0) break;
-            await fs.WriteAsync(buf.AsMemory(0, n), cst.Token);
+            await fs.WriteAsync(buf.AsMemory(0, n), deadline.Token);
             have += n;
             if (TestCutAt > 0 && baseHave + have >= TestCutAt) { TestCutAt = 0; throw new IOException("test: the connection was cut"); }
             Progress(baseHave + have);

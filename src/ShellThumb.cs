@@ -62,7 +62,7 @@ internal static class ShellThumb
 
             // FromHbitmap copies the pixels, so the HBITMAP can be released with DeleteObject
             // straight after.
-            try { return WithAlpha(hbm); }
+            try { return Opaque(hbm); }
             finally { DeleteObject(hbm); Marshal.ReleaseComObject(item); }
         }
         catch (Exception) { return Fallback(path, side); }
@@ -73,7 +73,7 @@ internal static class ShellThumb
     /// for everything, which GDI draws as fully transparent - blank.
     /// Copy it onto a white surface by hand so every pixel is opaque.
     /// </summary>
-    private static Bitmap WithAlpha(IntPtr hbm)
+    private static Bitmap Opaque(IntPtr hbm)
     {
         using var raw = Image.FromHbitmap(hbm);
         var bmp = new Bitmap(raw.Width, raw.Height, PixelFormat.Format24bppRgb);

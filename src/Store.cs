@@ -10,7 +10,7 @@ namespace ZaldaLin;
 internal static class Store
 {
 	static readonly object Gate = new();
-	static string F(string name) => Path.Combine(Program.DataDir, name);
+	static string PathOf(string name) => Path.Combine(Program.DataDir, name);
 
 	static JsonNode? Read(string name, JsonNode fallback)
 	{
@@ -18,8 +18,8 @@ internal static class Store
 		{
 			try
 			{
-				if (File.Exists(F(name)))
-					return JsonNode.Parse(File.ReadAllText(F(name))) ?? fallback;
+				if (File.Exists(PathOf(name)))
+					return JsonNode.Parse(File.ReadAllText(PathOf(name))) ?? fallback;
 			}
 			catch (Exception ex)
 			{
@@ -35,9 +35,9 @@ internal static class Store
 		{
 			// Writing to a side file and then moving it over means a crash never leaves a
 			// half-written file.
-			var tmp = F(name) + ".part";
+			var tmp = PathOf(name) + ".part";
 			File.WriteAllText(tmp, value.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-			File.Move(tmp, F(name), overwrite: true);
+			File.Move(tmp, PathOf(name), overwrite: true);
 		}
 	}
 
@@ -82,7 +82,7 @@ internal static class Store
 			list.Remove(old);
 		// The newest search goes first after case-insensitive duplicates are removed; only 12 are
 		// kept.
-		list.Insert(0, (JsonNode?)q);
+		list.Insert(0, q);
 		while (list.Count > 12)
 			list.RemoveAt(list.Count - 1);
 		Write("recent.json", list);
