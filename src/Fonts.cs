@@ -80,9 +80,9 @@ internal static class Fonts
         var want = styles.Count > 0 ? styles : new List<string> { "400" };
         // Digits that do not parse fall back to 400; Distinct then merges repeats such as "400"
         // and "400x".
-        var ital = want.Select(s => (It: s.EndsWith("i") ? 1 : 0, Wt: int.TryParse(new string(s.Where(char.IsDigit).ToArray()), out var n) ? n : 400))
+        var requested = want.Select(s => (It: s.EndsWith("i") ? 1 : 0, Wt: int.TryParse(new string(s.Where(char.IsDigit).ToArray()), out var n) ? n : 400))
                        .Distinct().OrderBy(p => p.It).ThenBy(p => p.Wt).ToList();
-        var axes = ital.Any(p => p.It == 1) ? ":ital,wght@" + string.Join(";", ital.Select(p => $"{p.It},{p.Wt}")) : ":wght@" + string.Join(";", ital.Select(p => p.Wt));
+        var axes = requested.Any(p => p.It == 1) ? ":ital,wght@" + string.Join(";", requested.Select(p => $"{p.It},{p.Wt}")) : ":wght@" + string.Join(";", requested.Select(p => p.Wt));
         var request = new HttpRequestMessage(HttpMethod.Get, "https://fonts.googleapis.com/css2?family=" + family.Replace(' ', '+') + axes);
         request.Headers.UserAgent.Clear();
         // The answer depends on the user agent, so a fixed one keeps the reply format stable.

@@ -14,7 +14,7 @@ internal sealed class Meaning
     };
 
     // Two-word phrases that start an exclusion.
-    private static readonly string[][] Neg2 =
+    private static readonly string[][] NegPairs =
     {
         new[] { "من", "غير" }, new[] { "من", "دون" }, new[] { "ما", "عدا" }, new[] { "but", "not" },
         new[] { "but", "no" }, new[] { "other", "than" }, new[] { "apart", "from" }, new[] { "free", "of" },
@@ -97,21 +97,21 @@ internal sealed class Meaning
         var kept = new List<string>();
         for (int i = 0; i < bodyWords.Count; i++)
         {
-            var raw2 = bodyWords[i]; var w = raw2.ToLowerInvariant();
+            var asTyped = bodyWords[i]; var w = asTyped.ToLowerInvariant();
 
             // 1. A minus in front of a word: "shiba -hotel". A number right after it
             //    is not an exclusion: -1080
-            if (w.StartsWith('-') && w.Length > 1 && !char.IsDigit(w[1])) { Add(m.Not, raw2[1..]); continue; }
+            if (w.StartsWith('-') && w.Length > 1 && !char.IsDigit(w[1])) { Add(m.Not, asTyped[1..]); continue; }
 
             // 2. A negation keyword: the words after it are excluded, up to a stop word,
             //    a comma, the next negation, or two words.
-            int kCount = Negation(bodyWords, i);
+            int negationLength = Negation(bodyWords, i);
             // A negation word that is the last word gets no exclusion and is kept as a search
             // word.
-            if (kCount > 0 && i + kCount < bodyWords.Count)
+            if (negationLength > 0 && i + negationLength < bodyWords.Count)
             {
                 var part = new List<string>();
-                int j = i + kCount;
+                int j = i + negationLength;
                 // guard counts only the words taken into part; skipped commas, fillers and and/or
                 // words don't use it up.
                 for (int guard = 0; j < bodyWords.Count && guard < 6; j++)
@@ -146,8 +146,8 @@ internal sealed class Meaning
             if (w is "or" or "أو" or "او") m.Or = true;
 
             // Commas are dropped here, after the negation step has used them as boundaries.
-            if (raw2 == ",") continue; // a comma only matters as a boundary in the negation step
-            kept.Add(raw2);
+            if (asTyped == ",") continue; // a comma only matters as a boundary in the negation step
+            kept.Add(asTyped);
         }
 
         // Markers are turned back into their quoted phrases.
@@ -173,7 +173,7 @@ internal sealed class Meaning
             if (i + 1 < bodyWords.Count)
             {
                 var w2 = bodyWords[i + 1].ToLowerInvariant();
-                foreach (var pair in Neg2)
+                foreach (var pair in NegPairs)
                     if (w == pair[0] && w2 == pair[1]) return 2;
             }
             // A single "but" is checked after the pairs, so "but not" still counts as two words.

@@ -38,7 +38,7 @@ internal static class Web
         var ask = m.Ask.Length > 0 ? m.Ask : typed;
         // An explicit size always wins; Big only upgrades an empty size.
         if (size == "" && m.Big && kind != "video") size = "largest";
-        bool wantV = kind != "video", wantP = kind != "picture";
+        bool wantPictures = kind != "video", wantVideos = kind != "picture";
         var tasks = new List<Task>();
         // A null set means every engine is on.
         bool On(string k) => off?.Contains(k) != true;
@@ -59,21 +59,21 @@ internal static class Web
             }));
         if (On("google"))
         {
-            if (wantV) Run("google", () => Engines.Google(ask, size, page));
-            if (wantP) Run("google", () => Engines.GoogleVideos(ask, page));
+            if (wantPictures) Run("google", () => Engines.Google(ask, size, page));
+            if (wantVideos) Run("google", () => Engines.GoogleVideos(ask, page));
         }
         if (On("bing"))
         {
-            if (wantV) Run("bing", () => Engines.Bing(ask, size, page));
-            if (wantP) Run("bing", () => Engines.BingVideos(ask, page));
+            if (wantPictures) Run("bing", () => Engines.Bing(ask, size, page));
+            if (wantVideos) Run("bing", () => Engines.BingVideos(ask, page));
         }
         if (On("yahoo"))
         {
-            if (wantV) Run("yahoo", () => Engines.Yahoo(ask, size, page));
-            if (wantP) Run("yahoo", () => Engines.YahooVideos(ask, page));
+            if (wantPictures) Run("yahoo", () => Engines.Yahoo(ask, size, page));
+            if (wantVideos) Run("yahoo", () => Engines.YahooVideos(ask, page));
         }
-        if (On("duckduckgo") && wantV) Run("duckduckgo", () => Engines.Duck(ask, size, page));
-        if (On("openverse") && wantV) Run("openverse", () => Openverse(find, page));
+        if (On("duckduckgo") && wantPictures) Run("duckduckgo", () => Engines.Duck(ask, size, page));
+        if (On("openverse") && wantPictures) Run("openverse", () => Openverse(find, page));
         if (On("commons")) Run("commons", () => Commons(find, kind, page));
         await Task.WhenAll(tasks);
     }
@@ -119,13 +119,13 @@ internal static class Web
             var ver = r["license_version"]?.ToString() ?? "";
             // Other licences become, e.g., "CC BY-SA 4.0". With no version the text ends in a
             // space, which Trim removes later.
-            string found = (lic == "CC0" || lic == "PDM")
+            string license = (lic == "CC0" || lic == "PDM")
                 ? (lic == "CC0" ? "CC0 (public domain)" : "Public domain")
                 : $"CC {lic} {ver}";
             list.Add(new Hit("openverse", "ov-" + r["id"], r["title"]?.ToString() ?? "", "picture",
                 r["thumbnail"]?.ToString() ?? r["url"]?.ToString() ?? "",
                 r["url"]?.ToString() ?? "", null, r["foreign_landing_url"]?.ToString() ?? "",
-                found.Trim(), r["creator"]?.ToString() ?? "",
+                license.Trim(), r["creator"]?.ToString() ?? "",
                 r["width"]?.GetValue<int>() ?? 0, r["height"]?.GetValue<int>() ?? 0));
         }
         return list;
@@ -135,11 +135,11 @@ internal static class Web
     {
         // Videos live in the File: namespace (6) right beside pictures, courtesy
         // of the filetype:video search keyword. videoinfo fetches the .webm URL.
-        string f = kind == "video" ? " filetype:video" : kind == "picture" ? " filetype:bitmap" : "";
+        string filter = kind == "video" ? " filetype:video" : kind == "picture" ? " filetype:bitmap" : "";
         // Offsets step by the page size, so page 2 starts at 60.
         string url = "https://commons.wikimedia.org/w/api.php?action=query&format=json&formatversion=2"
             + "&generator=search&gsrnamespace=6&gsrlimit=30&gsroffset=" + (page * 30)
-            + "&gsrsearch=" + Uri.EscapeDataString(q + f)
+            + "&gsrsearch=" + Uri.EscapeDataString(q + filter)
             + "&prop=imageinfo|videoinfo&iiprop=url|size|mime|extmetadata&iiurlwidth=420&viprop=derivatives";
         var j = JsonNode.Parse(await Http.GetStringAsync(url));
         return Parse(j);
@@ -183,9 +183,9 @@ internal static class Web
             }
             else if (mime != "image/jpeg" && mime != "image/png" && mime != "image/gif" && mime != "image/webp")
                 continue;
-            var a = ii["extmetadata"];
-            string lic = Plain(a?["LicenseShortName"]?["value"]?.ToString());
-            string who = Plain(a?["Artist"]?["value"]?.ToString());
+            var meta = ii["extmetadata"];
+            string lic = Plain(meta?["LicenseShortName"]?["value"]?.ToString());
+            string who = Plain(meta?["Artist"]?["value"]?.ToString());
             // Strips the namespace and the final extension: "File:Moon.jpg" becomes "Moon".
             string title = Regex.Replace((p["title"]?.ToString() ?? "").Replace("File:", ""), @"\.[A-Za-z0-9]+$", "");
             list.Add(new Hit("commons", "wc-" + p["pageid"], title, video ? "video" : "picture",
