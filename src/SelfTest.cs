@@ -121,13 +121,13 @@ internal static class SelfTest
         // later downloads see the real free space.
         eng.Start();
         await Until(() => eng.State == "error", 15);
-        var red = eng.Status();
+        var space = eng.Status();
         // need and free are printed in MB by dividing by 1,000,000, so 153,000,000 bytes shows as
         // 153.
-        if (eng.State == "error" && eng.Reason == "space" && (long)red["have"]! == 0)
-            Pass($"too little space: plain error (needs {(long)red["need"]! / 1000000} MB, has {(long)red["free"]! / 1000000} MB), nothing downloaded");
+        if (eng.State == "error" && eng.Reason == "space" && (long)space["have"]! == 0)
+            Pass($"too little space: plain error (needs {(long)space["need"]! / 1000000} MB, has {(long)space["free"]! / 1000000} MB), nothing downloaded");
         else
-            Fail("too little space: " + red.ToJsonString());
+            Fail("too little space: " + space.ToJsonString());
         Environment.SetEnvironmentVariable("KBM_TEST_FREE", null);
 
         // Offline: the download retries after 2 s instead of failing. The origin the run was given
@@ -363,20 +363,20 @@ internal static class SelfTest
 
                     var judged = await form.Eval("JSON.stringify(KB.state())");
                     Note("sensitive taken out or blurred on 'pickles no jar': " + judged);
-                    var judges = await form.Eval("document.getElementById('sensBtn').hidden ? '' : document.getElementById('sensBtn').textContent");
-                    if (judges.Contains("Sensitive")) Pass("Sensitive button on screen: " + judges);
-                    else Fail("Sensitive button: " + judges);
+                    var sensitive = await form.Eval("document.getElementById('sensBtn').hidden ? '' : document.getElementById('sensBtn').textContent");
+                    if (sensitive.Contains("Sensitive")) Pass("Sensitive button on screen: " + sensitive);
+                    else Fail("Sensitive button: " + sensitive);
 
                     // Ctrl and the wheel make the thumbnails bigger, then back.
-                    var t0s = await form.Eval("KB.tile()");
+                    var tileBefore = await form.Eval("KB.tile()");
                     // A wheel event with ctrlKey set is how a touchpad pinch arrives. Negative
                     // deltaY is expected to make the tiles larger, and the positive one sent
                     // afterwards undoes it for the steps that follow.
                     await form.Eval("document.getElementById('grid').dispatchEvent(new WheelEvent('wheel', {ctrlKey: true, deltaY: -300, bubbles: true, cancelable: true}))");
                     await Task.Delay(300);
-                    var t0b = await form.Eval("KB.tile()");
-                    if (int.TryParse(t0s, out var tw) && int.TryParse(t0b, out var th2) && th2 > tw) Pass($"pinch: thumbnails {tw} -> {th2} px");
-                    else Fail("pinch: " + t0s + " -> " + t0b);
+                    var tileAfter = await form.Eval("KB.tile()");
+                    if (int.TryParse(tileBefore, out var before) && int.TryParse(tileAfter, out var after) && after > before) Pass($"pinch: thumbnails {before} -> {after} px");
+                    else Fail("pinch: " + tileBefore + " -> " + tileAfter);
                     await form.Eval("document.getElementById('grid').dispatchEvent(new WheelEvent('wheel', {ctrlKey: true, deltaY: 300, bubbles: true, cancelable: true}))");
 
                     await form.Eval("KB.search('nude beach')");
@@ -454,9 +454,9 @@ internal static class SelfTest
                     // Arabic: right to left.
                     await form.Eval("KB.setLang('ar'); KB.go('home')");
                     await Task.Delay(6000);
-                    var dir2 = await form.Eval("document.documentElement.dir");
-                    if (dir2.Contains("rtl")) Pass("Arabic: right to left");
-                    else Fail("Arabic dir: " + dir2);
+                    var pageDir = await form.Eval("document.documentElement.dir");
+                    if (pageDir.Contains("rtl")) Pass("Arabic: right to left");
+                    else Fail("Arabic dir: " + pageDir);
                     await form.SaveShot(Path.Combine(dir, "screen-6-home-ar.png"));
                     await form.Eval("KB.setLang('en')");
                 }
@@ -564,12 +564,12 @@ internal static class SelfTest
         // The plain pictures are not the thing at all.
         if (vectors.Values.All(v => !Clip.Shared.Nude(v))) Pass("nudity check: the 4 plain pictures are fine");
         else Fail("nudity check flagged a plain picture");
-        var cat = Clip.Shared.Thing("jar");
+        var jar = Clip.Shared.Thing("jar");
         // Needs both the vector for "jar" and more than 900 words in the vocabulary.
-        if (cat != null && Clip.Shared.VocabCount > 900)
+        if (jar != null && Clip.Shared.VocabCount > 900)
             Pass($"picture check ready: {Clip.Shared.VocabCount} everyday things");
         else
-            Fail($"picture check: thing {(cat == null ? "none" : "ok")}, everyday things {Clip.Shared.VocabCount}");
+            Fail($"picture check: thing {(jar == null ? "none" : "ok")}, everyday things {Clip.Shared.VocabCount}");
     }
 
     /// <summary>
@@ -627,11 +627,11 @@ internal static class SelfTest
         /// A WinForms timer ticks on the UI thread, so a long gap between ticks means that thread
         /// was busy. Ticks can never be closer than about 16 ms.
         /// </summary>
-        private readonly System.Windows.Forms.Timer _t = new() { Interval = 16 };
+        private readonly System.Windows.Forms.Timer _timer = new() { Interval = 16 };
         private readonly System.Diagnostics.Stopwatch _sw = System.Diagnostics.Stopwatch.StartNew();
         internal Heartbeat()
         {
-            _t.Tick += (_, _) =>
+            _timer.Tick += (_, _) =>
             {
                 var n = _sw.Elapsed.TotalMilliseconds;
                 var d = n - _last;
@@ -642,10 +642,10 @@ internal static class SelfTest
                 if (d > Max) Max = d;
                 if (d > 100) Over100++;
             };
-            _t.Start();
+            _timer.Start();
         }
         internal void Reset() { Max = 0; Beats = 0; Over100 = 0; }
-        internal void Stop() { _t.Stop(); }
+        internal void Stop() { _timer.Stop(); }
         internal string Say() => $"window thread: {Beats} beats, longest gap {Max:0} ms, gaps over 100 ms: {Over100}";
     }
 
@@ -687,9 +687,8 @@ internal static class SelfTest
         Func<string, Task<string>> js = async e => Str(await form.Eval(e));
         Func<string, Task> shot = async n =>
             await form.SaveShot(Path.Combine(dir, n));
-        // Hides the report's Line for the rest of this method. Calls inside EngineJourney read the
-        // engine status text; they do not write to the report.
-        Func<Task<string>> Line = () => js("(document.getElementById('engLine') || {}).textContent || ''");
+        // The engine card's status line.
+        Func<Task<string>> statusLine = () => js("(document.getElementById('engLine') || {}).textContent || ''");
         try
         {
             // Home: the Engines button, with a dot while none is ready.
@@ -775,7 +774,7 @@ internal static class SelfTest
                 await Task.Delay(200);
                 var s = eng.Status();
                 var have = (long)s["have"]!;
-                var line = await Line();
+                var line = await statusLine();
                 if (eng.State == "downloading" && line.Contains(" of ")) sawProgress = true;
                 if (eng.State == "downloading" && have > 15_000_000 && !shotDl && line.Contains(" of "))
                 {
@@ -805,7 +804,7 @@ internal static class SelfTest
             await Until(() => eng.State == "paused", 15);
             await Task.Delay(400);
             var pausedAt = (long)eng.Status()["have"]!;
-            var paused = await Line();
+            var paused = await statusLine();
             if (eng.State == "paused" && paused.StartsWith("Paused"))
                 Pass("paused: '" + paused + "'");
             else Fail($"pause: {eng.State} '{paused}'");
@@ -832,7 +831,7 @@ internal static class SelfTest
                 if (eng.State == "checking" && !sawChecking)
                 {
                     sawChecking = true;
-                    var line = await Line();
+                    var line = await statusLine();
                     Note("checking: " + line);
                 }
             }
@@ -851,7 +850,7 @@ internal static class SelfTest
                 Pass("4 files in place, no .part left");
             else Fail("engine files not right");
             await Task.Delay(600);
-            var ready = await Line();
+            var ready = await statusLine();
             var tag = await js("document.getElementById('engTag').textContent");
             var dot = await js("String(!document.getElementById('engDot').hidden)");
             if (ready.Contains("is ready") && tag == "Installed" && dot == "false")
@@ -926,7 +925,7 @@ internal static class SelfTest
             await Task.Delay(300);
             await form.Eval("document.querySelector('#engCard .quiet-danger').click()");
             await Task.Delay(300);
-            var ask = await Line();
+            var ask = await statusLine();
             if (ask.StartsWith("Remove photo search by words from this PC?")) Pass("Remove asks first: " + ask);
             else Fail("Remove question: " + ask);
             await shot("screen-e9-remove-ask.png");
@@ -950,12 +949,12 @@ internal static class SelfTest
 
             // Each language, scheme and width: the Engines button and window.
             foreach (var lang in new[] { "en", "ar" })
-                foreach (var dark in new[] { "light", "dark" })
+                foreach (var scheme in new[] { "light", "dark" })
                     foreach (var w in new[] { 1280, 760 })
                     {
                         // Eight combinations are checked; the steps after the loop set the scheme,
                         // language and size back.
-                        form.SetScheme(dark);
+                        form.SetScheme(scheme);
                         form.Size = new System.Drawing.Size(w, 820);
                         await form.Eval("KB.engineClose(); KB.setLang('" + lang + "'); KB.go('home')");
                         await Task.Delay(1800);
@@ -963,12 +962,12 @@ internal static class SelfTest
                         // not overflow, and every tab is under 50 px tall (one line). The bar
                         // width is added for the report.
                         var look = await js(@"(() => { const b = document.getElementById('engBtn').getBoundingClientRect(); const tb = document.getElementById('tabs'); const t = tb.getBoundingClientRect(); const one = [...tb.querySelectorAll('button[data-view]')].every(x => x.getBoundingClientRect().height < 50); return (b.right <= t.right + 1 && b.left >= t.left - 1 && b.width > 0) + ' ' + (tb.scrollWidth <= tb.clientWidth) + ' ' + one + ' bar ' + document.querySelector('.bar').scrollWidth + '/' + innerWidth; })()");
-                        if (look.StartsWith("true true true")) Pass($"{lang} {dark} {w}: Engines button fits the tabs row, tabs on one line ({look})");
-                        else Fail($"{lang} {dark} {w}: fit {look}");
-                        await shot($"screen-m-home-{lang}-{dark}-{w}.png");
+                        if (look.StartsWith("true true true")) Pass($"{lang} {scheme} {w}: Engines button fits the tabs row, tabs on one line ({look})");
+                        else Fail($"{lang} {scheme} {w}: fit {look}");
+                        await shot($"screen-m-home-{lang}-{scheme}-{w}.png");
                         await form.Eval("KB.engineOpen()");
                         await Task.Delay(500);
-                        await shot($"screen-m-engines-{lang}-{dark}-{w}.png");
+                        await shot($"screen-m-engines-{lang}-{scheme}-{w}.png");
                     }
 
             // Download again.
