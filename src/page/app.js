@@ -624,7 +624,9 @@ window.KB = {
   applyLang();
   try {
     const r = await call('init');
-    S.eng = r.engine; S.lib = r.lib; S.marks = r.bookmarks || []; S.recent = r.recent || [];
+    S.eng = r.engine; S.marks = r.bookmarks || []; S.recent = r.recent || [];
+    // A progress message that came before this answer stands: the answer's copy can be older.
+    if (!S.libN) S.lib = r.lib;
     S.scheme = (r.settings && r.settings.scheme) || S.scheme;
     schemeShow();
     foldersLoad();
